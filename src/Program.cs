@@ -17,8 +17,8 @@ namespace MiriNo;
 /// </summary>
 internal class Ventana : Form
 {
-    private const string Servidor = "https://mirino.example";
-    private const string Respaldo = "http://203.0.113.90";   // por si el DNS aún no propagó
+    private static readonly string Servidor = Environment.GetEnvironmentVariable("MIRINO_SERVIDOR") ?? "https://mirino.example";
+    private static readonly string Respaldo = Environment.GetEnvironmentVariable("MIRINO_RESPALDO") ?? "http://203.0.113.90";   // por si el DNS aún no propagó
     private const string Juego = "Main.exe";
     private const string Puerto = "44406";
     private const string Host = "mirino.example";
@@ -672,5 +672,16 @@ internal class Ventana : Form
             "\n\nMientras lo resolvemos podes abrir Main.exe directamente.\n" +
             "Se guardo el detalle en error_launcher.txt: mandanoslo por Discord.",
             "MiriNo", MessageBoxButtons.OK, MessageBoxIcon.Error);
+    }
+}
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new Ventana());
     }
 }
