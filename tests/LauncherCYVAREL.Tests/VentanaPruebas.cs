@@ -159,7 +159,7 @@ public class VentanaPruebas : IDisposable
         File.WriteAllText(Path.Combine(Carpeta, "datos", "retirado.txt"), "retirado");
         Principal.Poner("/actualizacion/version.txt", "7.1\n");
         Principal.Poner("/actualizacion/fuera.txt", "fuera");
-        Principal.Poner("/actualizacion/lista.txt", Lista("a.txt", "b.txt") + "../fuera.txt|" + Sha(new byte[0]) + "\n-datos/retirado.txt\n");
+        Principal.Poner("/actualizacion/lista.txt", Lista("a.txt", "b.txt") + "../fuera.txt|" + Sha(Principal.Archivos["/actualizacion/fuera.txt"]) + "\n-datos/retirado.txt\n");
         Arrancada(v => Assert.Equal("Actualizado.", Texto(v, "_lblProgreso")));
 
         Assert.Equal("a.txt", File.ReadAllText(Path.Combine(Carpeta, "datos", "a.txt")));
