@@ -469,7 +469,7 @@ internal class Ventana : Form
 
             revisados++;
             Estado("Verificando archivos... (" + revisados + ")", ruta, 0.12);
-            if (!File.Exists(archivo) || Firma(archivo) != firma)
+            if (!File.Exists(archivo) || await Task.Run(() => Firma(archivo)) != firma)
                 pendientes.Add((ruta, firma));
         }
 
@@ -520,7 +520,7 @@ internal class Ventana : Form
                 var bytes = await Http.GetByteArrayAsync(url);
                 File.WriteAllBytes(temp, bytes);
                 bytesBajados += bytes.Length;
-                if (Firma(temp) == firma)
+                if (await Task.Run(() => Firma(temp)) == firma)
                 {
                     if (File.Exists(local)) File.Delete(local);
                     File.Move(temp, local);
