@@ -495,7 +495,7 @@ internal class Ventana : Form
         }
 
         int ok = 0, i = 0;
-        var reloj = System.Diagnostics.Stopwatch.StartNew();
+        var reloj = Stopwatch.StartNew();
         long bytesBajados = 0;
         foreach (var (ruta, firma) in pendientes)
         {
@@ -564,7 +564,7 @@ internal class Ventana : Form
 
     private static string Firma(string archivo)
     {
-        using var sha = System.Security.Cryptography.SHA256.Create();
+        using var sha = SHA256.Create();
         using var flujo = File.OpenRead(archivo);
         return Convert.ToHexString(sha.ComputeHash(flujo));
     }
