@@ -97,8 +97,8 @@ internal class Ventana : Form
             path.AddEllipse(r);
             using var glow = new PathGradientBrush(path)
             {
-                CenterColor = Color.FromArgb(34, 201, 162, 39),
-                SurroundColors = new[] { Color.FromArgb(0, 201, 162, 39) }
+                CenterColor = Color.FromArgb(34, Marca.Oro),
+                SurroundColors = new[] { Color.FromArgb(0, Marca.Oro) }
             };
             g.FillPath(glow, path);
         }
